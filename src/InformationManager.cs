@@ -633,7 +633,7 @@ namespace InformationManager
                                             }
                                             else
                                             {
-                                                addAfx = appName.IndexOf(xmlReader.GetAttribute("NAME")) != -1;
+                                                addAfx = m_RegHelper.getStringValue(subkey, "ProductName").IndexOf(xmlReader.GetAttribute("NAME")) != -1;
                                             }
                                         }
                                     }
