@@ -103,58 +103,68 @@ namespace InformationManager
                 if (xmlReader != null)
                 {
 
-                    while (xmlReader.Read())
+                    try
                     {
-                        if (xmlReader.NodeType == XmlNodeType.Element)
+                        while (xmlReader.Read())
                         {
-                            switch (xmlReader.LocalName)
+                            if (xmlReader.NodeType == XmlNodeType.Element)
                             {
-                                default:
-                                    break;
+                                switch (xmlReader.LocalName)
+                                {
+                                    default:
+                                        break;
 
-                                case "DATA":
-                                case "NEWS":
-                                    break;
+                                    case "DATA":
+                                    case "NEWS":
+                                        break;
 
-                                case "LIMITEDNEWS":
-                                    {
-                                        // int.Parse throws on a missing or non-numeric DATE, and
-                                        // nothing here catches it. The LASTUPDATE parses elsewhere
-                                        // behave the same way.
-                                        int date = int.Parse(xmlReader.GetAttribute("DATE"));
-                                        string name = xmlReader.GetAttribute("NAME");
-                                        string[] ids = xmlReader.GetAttribute("ID").Split(',');
-                                        if (ids != null)
+                                    case "LIMITEDNEWS":
                                         {
-                                            foreach (string id in ids)
+                                            // int.Parse throws on a missing or non-numeric DATE, and
+                                            // nothing here catches it. The LASTUPDATE parses elsewhere
+                                            // behave the same way.
+                                            int date = int.Parse(xmlReader.GetAttribute("DATE"));
+                                            string name = xmlReader.GetAttribute("NAME");
+                                            string[] ids = xmlReader.GetAttribute("ID").Split(',');
+                                            if (ids != null)
                                             {
-                                                // Only IDs of installed products match, and entries
-                                                // dated after today stay hidden. DATE uses the same
-                                                // yyyymmdd form as m_DateTimeNow.
-                                                if (m_IdHash.ContainsKey(id) && date <= RegistryHelper.m_DateTimeNow)
+                                                foreach (string id in ids)
                                                 {
-                                                    // On .NET Framework, Encoding.Default is the system
-                                                    // ANSI code page, so the page is decoded with that
-                                                    // encoding.
-                                                    reader = new StreamReader(wc.OpenRead(LimitedNewsPath + name), System.Text.Encoding.Default);
+                                                    // Only IDs of installed products match, and entries
+                                                    // dated after today stay hidden. DATE uses the same
+                                                    // yyyymmdd form as m_DateTimeNow.
+                                                    if (m_IdHash.ContainsKey(id) && date <= RegistryHelper.m_DateTimeNow)
+                                                    {
+                                                        // On .NET Framework, Encoding.Default is the system
+                                                        // ANSI code page, so the page is decoded with that
+                                                        // encoding.
+                                                        reader = new StreamReader(wc.OpenRead(LimitedNewsPath + name), System.Text.Encoding.Default);
 
-                                                    m_StrLimitedNews += reader.ReadToEnd();
+                                                        m_StrLimitedNews += reader.ReadToEnd();
 
-                                                    reader.Close();
+                                                        reader.Close();
 
-                                                    // Each LIMITEDNEWS element appends at most once,
-                                                    // even if several of its IDs match. Other elements
-                                                    // can still append their pages.
-                                                    break;
+                                                        // Each LIMITEDNEWS element appends at most once,
+                                                        // even if several of its IDs match. Other elements
+                                                        // can still append their pages.
+                                                        break;
+                                                    }
                                                 }
                                             }
                                         }
-                                    }
-                                    break;
+                                        break;
+                                }
                             }
                         }
                     }
-                    xmlReader.Close();
+                    finally
+                    {
+                        // The news list's and the page's streams are closed even when a page
+                        // download throws.
+                        if (reader != null) { reader.Close(); }
+                        xmlReader.Close();
+                        wc.Dispose();
+                    }
                 }
             }
         }
@@ -173,12 +183,9 @@ namespace InformationManager
         //---------------------------------------------------
         public string getDictionaryUpdateUri(int dictId)
         {
-            // The URI is static and kept for the process once found, and it is then returned for
-            // any dictId. While it is empty, every call rescans and may download the list again.
-            if (m_StrDictionaryUpdateUri == "")
-            {
-                hasDictionaryUpdate(dictId);
-            }
+            // Every call rescans for dictId, so a URI found for another dictionary is not returned.
+            m_StrDictionaryUpdateUri = "";
+            hasDictionaryUpdate(dictId);
             return m_StrDictionaryUpdateUri;
         }
 
@@ -280,12 +287,9 @@ namespace InformationManager
         //---------------------------------------------------
         public string getTranslatorUpdateUri(string productId)
         {
-            // This caches the same way as the dictionary URI, shared by translation and legal
-            // products. Once set, it is returned for any productId.
-            if (m_StrTranslatorUpdateUri == "")
-            {
-                hasTranslatorUpdate(productId);
-            }
+            // This rescans the same way as the dictionary URI, for translation and legal products.
+            m_StrTranslatorUpdateUri = "";
+            hasTranslatorUpdate(productId);
 
             return m_StrTranslatorUpdateUri;
         }
@@ -465,7 +469,7 @@ namespace InformationManager
             // cached file or its folders are missing. The check date is written before the
             // download, so a failed download is not retried that day. That call returns null, and
             // later calls that day read whatever cache exists.
-            if (m_RegHelper.getInformationCheckDate() < RegistryHelper.m_DateTimeNow || !isLoacalDataExists())
+            if (!isLoacalDataExists() || m_RegHelper.getInformationCheckDate() < RegistryHelper.m_DateTimeNow)
             {
                 m_RegHelper.refreshInformationCheckDate();
 
@@ -485,14 +489,12 @@ namespace InformationManager
 
                 if (serverdata != null)
                 {
-                    StreamReader reader = new StreamReader(serverdata);
+                    using (StreamReader reader = new StreamReader(serverdata))
                     // FileMode.Create truncates the previous cache before the new data is written.
-                    StreamWriter writer = new StreamWriter(new FileStream(m_InfoDataFullPath, FileMode.Create, FileAccess.Write));
-
-                    writer.Write(reader.ReadToEnd());
-                    writer.Flush();
-                    writer.Close();
-                    reader.Close();
+                    using (StreamWriter writer = new StreamWriter(new FileStream(m_InfoDataFullPath, FileMode.Create, FileAccess.Write)))
+                    {
+                        writer.Write(reader.ReadToEnd());
+                    }
 
                 }
             }

@@ -113,7 +113,14 @@ namespace InformationManager.Tests
                 Group("TRANSLATION", Item("KoryaV25", "Korya V25 Standard", 3)),
                 Group("DICTIONARY", Item("DicMedical", "Medical Dictionary", 1)));
 
-            ArrayList list = new InformationManager().getUpdateData();
+            // A new user, with no check date and no folder of the cache path yet: under Mono the
+            // cache file's folders start at the parent of AppData, which is XDG_CONFIG_HOME. The
+            // server folder is cleared before each test, so the new user's folder is never there.
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(m_ServerPath, "NewUser", "config"));
+            ArrayList list;
+            try { list = new InformationManager().getUpdateData(); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
 
             Assert.Equal(2, list.Count);
             Assert.Equal(new object[] { "Korya V25 Standard", 2, 3, "新しいアップデートが見つかりました。", "サポートページからダウンロードする", "https://www.vendor.example/KoryaV25/3" }, Fields(list[0]));
@@ -202,6 +209,8 @@ namespace InformationManager.Tests
             Assert.False(manager.hasDictionaryUpdate(102));
             Assert.True(manager.hasDictionaryUpdate(101));
             Assert.Equal("https://www.vendor.example/DicMedical/6", manager.getDictionaryUpdateUri(101));
+            // The address belongs to the dictionary asked for, not to the one found before.
+            Assert.Equal("", manager.getDictionaryUpdateUri(102));
         }
 
         [Fact]
@@ -220,6 +229,7 @@ namespace InformationManager.Tests
             // A legal product without an installed number counts as number 2000.
             Assert.False(manager.hasTranslatorUpdate("LawOld"));
             Assert.True(manager.hasTranslatorUpdate("LawNew"));
+            Assert.Equal("", manager.getTranslatorUpdateUri("LawOld"));
         }
 
         [Fact]
