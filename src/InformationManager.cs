@@ -269,9 +269,9 @@ namespace InformationManager
             // construction and does not fetch it again.
             if (m_CheckerOption[2] == 1 && m_RegHelper.getProdUpdateCheckDate() < RegistryHelper.m_DateTimeNow)
             {
-                foreach (UpdateInfoItem updataInfo in m_ArrayList)
+                foreach (UpdateInfoItem updateInfo in m_ArrayList)
                 {
-                    if (updataInfo.oldVersion < updataInfo.newVersion)
+                    if (updateInfo.oldVersion < updateInfo.newVersion)
                     {
                         result = true;
                         break;
@@ -469,7 +469,7 @@ namespace InformationManager
             // cached file or its folders are missing. The check date is written before the
             // download, so a failed download is not retried that day. That call returns null, and
             // later calls that day read whatever cache exists.
-            if (!isLoacalDataExists() || m_RegHelper.getInformationCheckDate() < RegistryHelper.m_DateTimeNow)
+            if (!isLocalDataExists() || m_RegHelper.getInformationCheckDate() < RegistryHelper.m_DateTimeNow)
             {
                 m_RegHelper.refreshInformationCheckDate();
 
@@ -546,7 +546,7 @@ namespace InformationManager
         /// Creates the two folders when they are missing so the cache file can be written later.
         /// Returns false if any folder or the file was missing.
         /// </summary>
-        private bool isLoacalDataExists()
+        private bool isLocalDataExists()
         {
             bool result = true;
 
