@@ -613,7 +613,7 @@ namespace InformationManager
                                     bool bAskv = id.StartsWith("KoryaV28");
                                     string appName = xmlReader.GetAttribute("NAME");
                                     bool isTranslator = type.Equals("TRANSLATION");
-                                    bool addAfx = true;
+                                    bool addItem = true;
 
                                     if (isTranslator)
                                     {
@@ -630,17 +630,17 @@ namespace InformationManager
                                                 // the fixed pack title is kept. The displayed name
                                                 // becomes the first space-separated word of the
                                                 // registry ProductName.
-                                                addAfx = "一発翻訳！10カ国語ワールドパック".IndexOf(xmlReader.GetAttribute("NAME")) != -1;
+                                                addItem = "一発翻訳！10カ国語ワールドパック".IndexOf(xmlReader.GetAttribute("NAME")) != -1;
                                                 appName = (m_RegHelper.getStringValue(subkey, "ProductName").Split(' ')[0]);
                                             }
                                             else
                                             {
-                                                addAfx = m_RegHelper.getStringValue(subkey, "ProductName").IndexOf(xmlReader.GetAttribute("NAME")) != -1;
+                                                addItem = m_RegHelper.getStringValue(subkey, "ProductName").IndexOf(xmlReader.GetAttribute("NAME")) != -1;
                                             }
                                         }
                                     }
 
-                                    if (addAfx)
+                                    if (addItem)
                                     {
 
                                         UpdateInfoItem item = new UpdateInfoItem();
