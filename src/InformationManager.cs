@@ -687,7 +687,7 @@ namespace InformationManager
 
         public Byte[] loadCheckerOptionState()
         {
-            return m_RegHelper.loadCheckerOptionState(); ;
+            return m_RegHelper.loadCheckerOptionState();
         }
 
 #region Notification
@@ -947,7 +947,7 @@ namespace InformationManager
 
             }
 
-            return result; ;
+            return result;
         }
 
 #region Notification
